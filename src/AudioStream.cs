@@ -108,7 +108,7 @@ namespace OBTAVEL.Audio
                 if (!busy)
                     return 0f;
                 // Assumes a positive pitch; seconds of clip time left at the current pitch.
-                return src.clip.length / src.pitch - src.time;
+                return (src.clip.length - src.time) / src.pitch;
             }
         }
 

@@ -64,7 +64,8 @@ namespace OBTAVEL.Audio
             AudioControllerBase.LogMessage("StopSound " + snd_name);
 
             int counter = 0;
-            for (int i = 0; i < elements.Count; i++)
+            // From the end, since a stopped custom-source stream leaves the list.
+            for (int i = elements.Count - 1; i >= 0; i--)
             {
                 if (elements[i].IsPlayingClip(snd_name))
                 {
@@ -145,7 +146,7 @@ namespace OBTAVEL.Audio
 
         public void StopSounds(float fade_duration = 0f)
         {
-            for (int i = 0; i < elements.Count; i++)
+            for (int i = elements.Count - 1; i >= 0; i--)
             {
                 elements[i].Stop(fade_duration);
             }

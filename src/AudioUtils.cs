@@ -50,11 +50,19 @@ namespace OBTAVEL.Audio
             isPlaying = false;
         }
 
+        public virtual bool keepWaiting
+        {
+            get
+            {
+                // Also ends when AudioControllerBase.IsValidPlay() returns false, so it cannot hang
+                // forever.
+                return isPlaying && AudioControllerBase.IsValidPlay();
+            }
+        }
+
         public bool MoveNext()
         {
-            // Also ends when AudioControllerBase.IsValidPlay() returns false, so it cannot hang
-            // forever.
-            return isPlaying || !AudioControllerBase.IsValidPlay();
+            return keepWaiting;
         }
 
         public void Reset() { }

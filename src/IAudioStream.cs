@@ -1,5 +1,4 @@
 using UnityEngine;
-using OBTAVEL.Core;
 
 #pragma warning disable
 namespace OBTAVEL.Audio

@@ -36,7 +36,7 @@ namespace OBTAVEL.Audio
 
                 if(timeEnd < (this.ignorePause ? Time.unscaledTime : Time.time))
                 {
-                    this.stream.OnComplete -= this.OnStopStream;
+                    this.stream.OnStop -= this.OnStopStream;
                     callback?.Invoke();
                     return false;
                 }

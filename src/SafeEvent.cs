@@ -40,11 +40,11 @@ namespace OBTAVEL
         /// <summary>
         /// Empties the event first, so handlers added while it runs stay for the next time.
         /// </summary>
-        public void InvokeAndClear(params object[] args)
+        public void InvokeAndClear()
         {
             T[] called = handlers.ToArray();
             handlers.Clear();
-            Run(called, args);
+            Run(called, null);
         }
 
         private static void Run(T[] called, object[] args)

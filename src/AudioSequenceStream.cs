@@ -45,6 +45,9 @@ namespace OBTAVEL.Audio
         public bool MoveNext()
         {
             Current = null;
+            // A paused stream holds the sequence, so no clip starts before it resumes.
+            if (stream.IsPaused())
+                return true;
             // The interval at index precedes the clip at index; with no interval entry, clips play
             // back to back.
             if (delayNow && intervals!=null && index < intervals.Length)

@@ -259,6 +259,10 @@ namespace OBTAVEL.Audio
         /// </summary>
         public void SetVolume(float volume, bool save_settings = false)
         {
+            // Setting at once ends a running fade, which would move the volume back to its target.
+            CoroutineHandler.Stop(fadeVolumeAction);
+            fadeVolumeAction = null;
+
             if (save_settings)
             {
                 PlayerPrefs.SetFloat(settings_volume_pref + stream_type_name, volume);

@@ -180,6 +180,15 @@ namespace OBTAVEL.Audio.Tests
             Assert.InRange(times[1] - times[0], 0.89f, 1.21f);
             Assert.True(completed);
             Assert.False(sound.IsPlaying());
+
+            handler.intervals = new[] { 0.3f };
+            PlayingSound paused = controller.Play(group, handler);
+            paused.Pause(true);
+            Step(0.1f, 5);
+            Assert.Null(paused.stream.GetSource().clip);
+            paused.Pause(false);
+            Step(0.1f);
+            Assert.True(paused.stream.GetSource().isPlaying);
         }
 
         [Fact]
@@ -340,6 +349,12 @@ namespace OBTAVEL.Audio.Tests
             Assert.Equal(0f, group.Volume);
             Assert.Equal(0f, source.volume);
             Assert.Equal(replaced.OrderByDescending(volume => volume), replaced);
+
+            group.SetVolume(1f, 1f);
+            Step(0.2f);
+            group.SetVolume(0.3f, 0f);
+            Step(0.2f, 3);
+            Assert.Equal(0.3f, group.Volume);
         }
 
         [Fact]

@@ -112,7 +112,7 @@ namespace OBTAVEL.Audio
             }
         }
 
-        Coroutine smooth_voume_change_action;
+        Coroutine smooth_volume_change_action;
 
         /// <summary>
         /// Stores the stream's own volume; the source gets that times the group volume and
@@ -277,7 +277,7 @@ namespace OBTAVEL.Audio
                 return;
             }
 
-            smooth_voume_change_action = CoroutineHandler.Start(SmoothVolumeAction(fade_duration, 0f, Stop));
+            smooth_volume_change_action = CoroutineHandler.Start(SmoothVolumeAction(fade_duration, 0f, Stop));
         }
 
         /// <summary>
@@ -287,13 +287,13 @@ namespace OBTAVEL.Audio
         {
             if (busy)
             {
-                CoroutineHandler.Stop(smooth_voume_change_action);
+                CoroutineHandler.Stop(smooth_volume_change_action);
                 if (sequence_playing != null)
                 {
                     sequence_playing.StopCoroutine();
                     sequence_playing = null;
                 }
-                smooth_voume_change_action = null;
+                smooth_volume_change_action = null;
                 sequence_playing = null;
 
                 // Custom-source streams leave the group on stop; pooled ones stay for reuse.
@@ -443,7 +443,7 @@ namespace OBTAVEL.Audio
                 src.volume = target;
 
             callback?.Invoke();
-            smooth_voume_change_action = null;
+            smooth_volume_change_action = null;
         }
 
         private void LogClip(string msg, bool error = false)

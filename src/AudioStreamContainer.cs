@@ -304,7 +304,7 @@ namespace OBTAVEL.Audio
                     NextFrameCall.SavePrefs();
                 }
                 CoroutineHandler.Stop(fadeVolumeAction);
-                fadeVolumeAction = CoroutineHandler.Start(FadeGropupVolume(volume, duration));
+                fadeVolumeAction = CoroutineHandler.Start(FadeGroupVolume(volume, duration));
             }
             else
                 SetVolume(volume, save_settings);
@@ -317,7 +317,7 @@ namespace OBTAVEL.Audio
 
         public bool Solo { get => solo_playing; set=>solo_playing = value; }
 
-        private System.Collections.IEnumerator FadeGropupVolume(float target, float duration)
+        private System.Collections.IEnumerator FadeGroupVolume(float target, float duration)
         {
             target = Mathf.Clamp01(target);
             // Step per 0.2 s tick is the distance divided by duration times 0.2, e.g. 1 to 0 over

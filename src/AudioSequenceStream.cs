@@ -1,8 +1,5 @@
 using System.Collections;
-using UnityEngine.Audio;
-using OBTAVEL.Audio;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace OBTAVEL.Audio
 {

@@ -1,7 +1,6 @@
 using UnityEngine;
 using UnityEngine.Audio;
 using System;
-using OBTAVEL;
 using System.Collections;
 
 namespace OBTAVEL.Audio

@@ -1,7 +1,6 @@
 using UnityEngine;
 using System;
 using System.Collections.Generic;
-using OBTAVEL;
 
 namespace OBTAVEL.Audio
 {
@@ -26,15 +25,15 @@ namespace OBTAVEL.Audio
         /// sounds the group does not own.
         /// </summary>
         public delegate void CounterCallback(string snd_name, ref int counter);
-        private SafeEvent<System.Action<bool>> groupMuted;
+        private SafeEvent<Action<bool>> groupMuted;
 
         public event CounterCallback OnSoundPlayingRequest, OnStopSound;
-        public event System.Action<bool> OnGroupMuted
+        public event Action<bool> OnGroupMuted
         {
             add => groupMuted += value;
             remove => groupMuted -= value;
         }
-        public event System.Action<float> OnGroupVolumeChanged;
+        public event Action<float> OnGroupVolumeChanged;
 
         private List<AudioStream> elements = new List<AudioStream>();
         public AudioStreamContainer(AudioGroupSettings group_settings, string name)
@@ -47,7 +46,7 @@ namespace OBTAVEL.Audio
             volume = PlayerPrefs.GetFloat(settings_volume_pref + name, 1f);
             mute = PlayerPrefs.GetInt(settings_muted_pref + name, 0) == 1;
 
-            src_parent = new UnityEngine.GameObject("[" + name + "] AudioSources");
+            src_parent = new GameObject("[" + name + "] AudioSources");
             // Streams created later add their AudioSource to this object, so keeping it across
             // scenes keeps the pooled sources alive.
             GameObject.DontDestroyOnLoad(src_parent);

@@ -1,5 +1,4 @@
 using System.Collections;
-using OBTAVEL.Audio;
 using UnityEngine;
 
 namespace OBTAVEL.Audio

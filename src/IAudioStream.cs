@@ -1,6 +1,3 @@
-using UnityEngine;
-
-#pragma warning disable
 namespace OBTAVEL.Audio
 {
     /// <summary>

@@ -10,9 +10,9 @@ namespace OBTAVEL.Audio
 
         protected bool ignorePause;
 
-        protected System.Action callback;
+        protected Action callback;
 
-        public WaitForEndAudioClip(AudioStream stream, System.Action callback) : base(stream)
+        public WaitForEndAudioClip(AudioStream stream, Action callback) : base(stream)
         {
             this.stream = stream;
             this.ignorePause = stream.ignoreListenerPause;

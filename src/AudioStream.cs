@@ -87,7 +87,6 @@ namespace OBTAVEL.Audio
             }
             else
             {
-                clip_playback_duration = handler.CalculateFullLength();
                 src.loop = false;
                 src.time = 0f;
                 sequence_playing = new AudioSequenceStream(this, handler);
@@ -293,7 +292,6 @@ namespace OBTAVEL.Audio
                     sequence_playing = null;
                 }
                 smooth_volume_change_action = null;
-                sequence_playing = null;
 
                 // Custom-source streams leave the group on stop; pooled ones stay for reuse.
                 if (custom_source)

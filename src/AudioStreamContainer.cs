@@ -333,7 +333,7 @@ namespace OBTAVEL.Audio
                 {
                     try
                     {
-                        OnGroupVolumeChanged.Invoke(volume * group_settings.volume_multiplier);
+                        OnGroupVolumeChanged.Invoke(new_volume);
                     }
                     catch (Exception e)
                     {

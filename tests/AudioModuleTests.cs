@@ -18,7 +18,7 @@ namespace OBTAVEL.Audio.Tests
     /// One test a job of the module, run as the host runs it: the controller on a GameObject, clips
     /// from AudioClip.Create, frames stepped. Each test has group names of its own.
     /// </summary>
-    public class AudioJobsTests
+    public class AudioModuleTests
     {
         private readonly AudioControllerBase controller = new GameObject("Audio").AddComponent<AudioControllerBase>();
 
@@ -61,7 +61,7 @@ namespace OBTAVEL.Audio.Tests
         }
 
         [Fact]
-        public void Job01_StartIsValidUntilDestroyedAndGroupsReadPlayerPrefs()
+        public void StartIsValidUntilDestroyedAndGroupsReadPlayerPrefs()
         {
             PlayerPrefs.SetFloat("volumeStartSaved", 0.5f);
             PlayerPrefs.SetInt("mutedStartSaved", 1);
@@ -80,7 +80,7 @@ namespace OBTAVEL.Audio.Tests
         }
 
         [Fact]
-        public void Job02_OneClipPlaysWithItsSettingsCompletesOnceAndReusesTheSource()
+        public void OneClipPlaysWithItsSettingsCompletesOnceAndReusesTheSource()
         {
             AudioStreamContainer group = controller.GetGroup("One", new AudioGroupSettings { volume_multiplier = 0.5f });
             group.Volume = 0.8f;
@@ -117,7 +117,7 @@ namespace OBTAVEL.Audio.Tests
         }
 
         [Fact]
-        public void Job03_LoopRunsUntilTurnedOffAndLoopsSetsRepeatsOnlyOnSequences()
+        public void LoopRunsUntilTurnedOffAndLoopsSetsRepeatsOnlyOnSequences()
         {
             AudioStreamContainer group = controller.GetGroup("Loop");
             bool completed = false;
@@ -149,7 +149,7 @@ namespace OBTAVEL.Audio.Tests
         }
 
         [Fact]
-        public void Job04_SequencePlaysEachClipAfterItsIntervalForEveryRound()
+        public void SequencePlaysEachClipAfterItsIntervalForEveryRound()
         {
             AudioStreamContainer group = controller.GetGroup("Sequence");
             bool completed = false;
@@ -192,7 +192,7 @@ namespace OBTAVEL.Audio.Tests
         }
 
         [Fact]
-        public void Job05_OwnSourceBelongsToTheGroupOnlyWhilePlayingAndIsNeverReused()
+        public void OwnSourceBelongsToTheGroupOnlyWhilePlayingAndIsNeverReused()
         {
             AudioStreamContainer group = controller.GetGroup("Own");
             AudioSource own = new GameObject("own").AddComponent<AudioSource>();
@@ -210,7 +210,7 @@ namespace OBTAVEL.Audio.Tests
         }
 
         [Fact]
-        public void Job06_SoloGroupStopsWhatItPlayedForANewSound()
+        public void SoloGroupStopsWhatItPlayedForANewSound()
         {
             AudioStreamContainer group = controller.GetGroup("Solo", new AudioGroupSettings { isSoloGroup = true });
             bool first_stopped = false;
@@ -225,7 +225,7 @@ namespace OBTAVEL.Audio.Tests
         }
 
         [Fact]
-        public void Job07_HandleControlsVolumeMutePauseAndStopsOnceWithAFade()
+        public void HandleControlsVolumeMutePauseAndStopsOnceWithAFade()
         {
             AudioStreamContainer group = controller.GetGroup("Handle");
             int stops = 0;
@@ -270,7 +270,7 @@ namespace OBTAVEL.Audio.Tests
         }
 
         [Fact]
-        public void Job08_FindsAndStopsSoundsByNameInAnyCaseWithOutsideHandlers()
+        public void FindsAndStopsSoundsByNameInAnyCaseWithOutsideHandlers()
         {
             AudioStreamContainer group = controller.GetGroup("Find");
             controller.Play(group, Handler(Clip("Boom", 1f)));
@@ -299,7 +299,7 @@ namespace OBTAVEL.Audio.Tests
         }
 
         [Fact]
-        public void Job09_MutedGroupMutesItsStreamsAndASavedMuteOutlivesTheGroup()
+        public void MutedGroupMutesItsStreamsAndASavedMuteOutlivesTheGroup()
         {
             AudioStreamContainer group = controller.GetGroup("Mute");
             PlayingSound alone = controller.Play(group, Handler(Clip("alone", 2f)));
@@ -321,7 +321,7 @@ namespace OBTAVEL.Audio.Tests
         }
 
         [Fact]
-        public void Job10_GroupVolumeIsSetAtOnceOrFadedInRealTimeSteps()
+        public void GroupVolumeIsSetAtOnceOrFadedInRealTimeSteps()
         {
             AudioStreamContainer group = controller.GetGroup("Volume", new AudioGroupSettings { volume_multiplier = 0.5f });
             AudioHandler handler = Handler(Clip("volume", 10f));
@@ -358,7 +358,7 @@ namespace OBTAVEL.Audio.Tests
         }
 
         [Fact]
-        public void Job11_WaitsEndWithTheSourceTheStreamOrTheClipsEndTime()
+        public void WaitsEndWithTheSourceTheStreamOrTheClipsEndTime()
         {
             AudioStreamContainer group = controller.GetGroup("Wait");
             PlayingSound once = controller.Play(group, Handler(Clip("once", 0.5f)));
@@ -392,7 +392,7 @@ namespace OBTAVEL.Audio.Tests
         }
 
         [Fact]
-        public void Job12_PlayingStreamReportsItsTimeLengthAndNames()
+        public void PlayingStreamReportsItsTimeLengthAndNames()
         {
             AudioStreamContainer group = controller.GetGroup("Read");
             AudioHandler handler = Handler(Clip("Reading", 2f));
@@ -413,7 +413,7 @@ namespace OBTAVEL.Audio.Tests
         }
 
         [Fact]
-        public void Job13_DebugLogsPlaysStopsCompletionsAndSequencesOnlyWhenOn()
+        public void DebugLogsPlaysStopsCompletionsAndSequencesOnlyWhenOn()
         {
             Action<string> play = name =>
             {
